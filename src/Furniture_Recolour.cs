@@ -60,6 +60,17 @@ namespace HangThatBasket
             return r;
         }
 
+        // The save only writes rooms that are flagged edited, the game sets this when the
+        // player places or removes something; without it the recolour is dropped on save
+        protected static void MarkEdited(NewRoom room)
+        {
+            if (room != null && !room.decorEdit)
+            {
+                room.decorEdit = true;
+                Plugin.Debug($"[Recolour] marked {Plugin.CleanName(room)} as edited so it saves");
+            }
+        }
+
         private static bool IsStoredItem(Transform t, Transform root)
         {
             // Checks every transform from the renderer up to, but not including, root. A renderer
@@ -97,13 +108,7 @@ namespace HangThatBasket
 
             Loc.matKey = own;
 
-            // The save only writes rooms that are flagged edited, the game sets this when the
-            // player places or removes something; without it the recolour is dropped on save
-            if (room != null && !room.decorEdit)
-            {
-                room.decorEdit = true;
-                Plugin.Debug($"[Recolour] marked {Plugin.CleanName(room)} as edited so it saves");
-            }
+            MarkEdited(room);
         }
 
         internal override void OpenWindow(PlayerApartmentController pac, Toolbox.MaterialKey key)

@@ -119,6 +119,37 @@ namespace HangThatBasket
     {
         static IntPtr lastPreset = IntPtr.Zero;
         static float lastPress = -10f;
+
+        // Runs after the game's own check of the spot under the cursor. A click on a spot it allows
+        // has placed the item and ended placement already.
+        static void Postfix(PlayerApartmentController __instance)
+        {
+            PlayerApartmentController.FurniturePlacement fp = __instance.furnPlacement;
+            if (fp == null || fp.preset == null || __instance.decoratingMode || !__instance.furniturePlacementMode) return;
+
+            if (fp.preset.Pointer != lastPreset)
+            {
+                lastPreset = fp.preset.Pointer;
+                Plugin.Debug($"[Placement] placing {Plugin.CleanName(fp.preset)}, 1x1: {Placement.IsOneByOne(fp.preset)}");
+            }
+
+            if (Input.GetKeyDown(Placement.ToggleKey.Value))
+            {
+                Placement.IgnoreRestrictions.Value = !Placement.IgnoreRestrictions.Value;
+                Plugin.Logger.LogInfo($"Ignore restrictions: {(Placement.IgnoreRestrictions.Value ? "on" : "off")}");
+            }
+
+            if (!Placement.IsOneByOne(fp.preset)) return;
+
+            bool force = Input.GetKeyDown(Placement.ForcePlaceKey.Value);
+            bool refusedClick = Input.GetMouseButtonDown(0) && Placement.IgnoreRestrictions.Value;
+            // One press never places twice: a second run in the same frame sees the same time.
+            if ((!force && !refusedClick) || Time.time <= lastPress) return;
+
+            lastPress = Time.time;
+            // The guard anchors it at the node under the cursor and makes that its only covered cell.
+            __instance.ExecutePlacement();
+        }
     }
 
     // Last resort: never run the placement with nothing to place. The game takes the money at the end

@@ -36,6 +36,13 @@ namespace HangThatBasket
             return RecolourTarget.Collect(root, Item.spawnedObject);
         }
 
+        // The item's room, else the room being decorated, is flagged edited so it saves.
+        internal override void Save(Toolbox.MaterialKey own)
+        {
+            Item.mk = own;
+            MarkEdited(Item.worldObjectRoomParent ?? PlayerApartmentController.Instance?.furnPlacementRoom);
+        }
+
         internal override void OpenWindow(PlayerApartmentController pac,
                                           Toolbox.MaterialKey key)
         {
