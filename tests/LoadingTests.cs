@@ -18,7 +18,7 @@ public class LoadingTests
         Assert.Contains("Modifier = RightShift", file);
         Assert.Contains("## While placing a 1x1 item, press this to place it right where the preview is.", file);
 
-        string[] patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n).ToArray();
+        string[] patched = new Harmony(Plugin.Guid).GetPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n).ToArray();
         Assert.Equal(new[]
         {
             "ApartmentItemElementController.OnPlaceButton", "ApartmentItemsController.ClearSearchButton",
