@@ -78,9 +78,9 @@ public class Apartment
         menu = new GameObject("Decor menu");
         roomTab = new GameObject("Room tab");
         roomTab.transform.parent = menu.transform;
-        List<FurnishingsController>("furnishings");
-        List<ApartmentItemsController>("items");
-        List<DecorController>("walls");
+        AddList<FurnishingsController>("furnishings");
+        AddList<ApartmentItemsController>("items");
+        AddList<DecorController>("walls");
         menu.SetActive(false);
     }
 
@@ -159,7 +159,7 @@ public class Apartment
 
     static NewNode Node(NewRoom room, string name) => room.nodes.FirstOrDefault(n => n.name == name);
 
-    void List<T>(string name) where T : PageBasedContent
+    void AddList<T>(string name) where T : PageBasedContent
     {
         var go = new GameObject(name);
         go.transform.parent = menu.transform;
@@ -194,6 +194,13 @@ public class Apartment
     public void Do(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        try { Act(words, line); }
+        catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException) { Console.WriteLine($"can't read: {line}"); }
+        Engine.RunFrame();
+    }
+
+    void Act(string[] words, string line)
+    {
         string rest(int from) => string.Join(" ", words.Skip(from));
         float number(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
 
@@ -233,7 +240,7 @@ public class Apartment
             case "menu": menu.SetActive(rest(1) == "open"); break;
             case "page": case "preview": case "filter": case "search": case "clear":
                 WindowContentController list = List(words.Length > 1 ? words[1] : "");
-                if (list == null) { Console.WriteLine($"no list named {rest(1)}"); break; }
+                if (list == null) { Console.WriteLine($"no list named {(words.Length > 1 ? words[1] : "")}"); break; }
                 PageBasedContent content = list.pageBasedContent;
                 if (words[0] == "page") list.SetPage((int)number(2), true);
                 else if (words[0] == "preview") content.Refresh();
@@ -254,7 +261,6 @@ public class Apartment
             case "show": Show(); break;
             default: Console.WriteLine($"unknown action: {line}"); break;
         }
-        Engine.RunFrame();
     }
 
     // Place in the Room tab, for a piece of furniture or an item of the room being decorated.

@@ -111,12 +111,12 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             entries.Add(entry);
-            if (!read.TryGetValue((section, key), out string text)) Save();
-            else
+            if (read.TryGetValue((section, key), out string text))
             {
                 try { entry.Load(text); }
                 catch (Exception e) when (e is FormatException || e is ArgumentException) { }
             }
+            Save();
             return entry;
         }
 
