@@ -63,13 +63,14 @@ namespace HangThatBasket
             // conversion.
             var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
             var prev = RenderTexture.active;
+            Texture2D read = null;
             try
             {
                 Graphics.Blit(tex, rt);
                 // ReadPixels copies from the active render texture, so this must come first; the
-                // finally restores the previous one even on failure.
+                // finally restores the previous one and frees the textures even on failure.
                 RenderTexture.active = rt;
-                var read = new Texture2D(w, h, TextureFormat.RGBA32, false, true);
+                read = new Texture2D(w, h, TextureFormat.RGBA32, false, true);
                 read.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 read.Apply();
                 var pixels = read.GetPixels();
@@ -82,7 +83,6 @@ namespace HangThatBasket
                     if (c.g > 0.25f) used[1] = true;
                     if (c.b > 0.25f) used[2] = true;
                 }
-                Object.Destroy(read);
                 return used;
             }
             catch (System.Exception e)
@@ -93,6 +93,7 @@ namespace HangThatBasket
             finally
             {
                 RenderTexture.active = prev;
+                if (read != null) Object.Destroy(read);
                 RenderTexture.ReleaseTemporary(rt);
             }
         }
