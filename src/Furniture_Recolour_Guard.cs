@@ -10,10 +10,7 @@ using UnityEngine;
 
 namespace HangThatBasket
 {
-    /// <summary>
-    /// Must stay equal to Guid, Name and Version below.
-    /// </summary>
-    [BepInPlugin("evravex.sod.hangthatbasket", "Hang That Basket", "1.2.1")]
+    [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BasePlugin
     {
         public const string Guid = "evravex.sod.hangthatbasket";
