@@ -30,10 +30,10 @@ namespace HangThatBasket
 
         internal override List<MeshRenderer> Renderers()
         {
-            // An item with no controller has no mesh root. Collect is then given null for it, plus
-            // the spawned object.
-            var root = Item.controller == null ? null : Item.controller.meshes;
-            return RecolourTarget.Collect(root, Item.spawnedObject);
+            // An item with no controller has no listed meshes. Collect is then given null for them,
+            // plus the spawned object.
+            var meshes = Item.controller == null ? null : Item.controller.meshes;
+            return RecolourTarget.Collect(meshes, Item.spawnedObject);
         }
 
         // The item's room, else the room being decorated, is flagged edited so it saves.
